@@ -10,7 +10,6 @@ var minBytes = app.Configuration.GetValue("HappMinBytes", 20000000L);
 var open = new HashSet<string>((app.Configuration["codes"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
 var claimed = new HashSet<string>();
 var wrong = new Queue<DateTime>();
-var devices = 0;
 
 app.MapPost("/api/desktop/claim", (HttpRequest request, ClaimRequest body) =>
 {
@@ -42,7 +41,7 @@ app.MapPost("/api/desktop/claim", (HttpRequest request, ClaimRequest body) =>
         return Results.Json(new
         {
             sub_url = $"{request.Scheme}://{request.Host}/sub/{Convert.ToHexString(RandomNumberGenerator.GetBytes(16))}",
-            device_name = $"Desktop {++devices}",
+            device_name = $"Desktop {claimed.Count}",
             happ_min_bytes = minBytes,
         });
     }
