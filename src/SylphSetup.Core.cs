@@ -105,10 +105,13 @@ public sealed class ClaimClient : IDisposable
     {
         try
         {
-            // An empty or non-JSON error body throws JsonException, which is caught below, so the
+            // An empty or non-JSON error body throws JsonException, which is caught below, and a
+            // body that is not an object or a "detail" that is not a string is skipped, so the
             // status-code text is used instead.
             using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
-            if (doc.RootElement.TryGetProperty("detail", out var detail))
+            if (doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("detail", out var detail)
+                && detail.ValueKind == JsonValueKind.String)
             {
                 var text = detail.GetString();
                 if (!string.IsNullOrWhiteSpace(text))

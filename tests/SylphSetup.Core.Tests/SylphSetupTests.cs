@@ -62,6 +62,8 @@ public class SylphSetupTests
     [InlineData(429, "Слишком много попыток")]
     [InlineData(503, "временно недоступен")]
     [InlineData(418, "код 418")]
+    [InlineData(422, "код 422", """{"detail":[{"msg":"field required"}]}""")]
+    [InlineData(400, "код 400", "\"Bad Request\"")]
     [InlineData(200, "пустой подпиской", "null")]
     [InlineData(200, "пустой подпиской", """{"device_name":"Desktop 1"}""")]
     [InlineData(200, "непонятным образом", "<html></html>")]
