@@ -116,7 +116,7 @@ public sealed class ClaimClient : IDisposable
                 var text = detail.GetString();
                 if (!string.IsNullOrWhiteSpace(text))
                 {
-                    return text!;
+                    return text;
                 }
             }
         }
